@@ -1,0 +1,7 @@
+namespace EVRARO.Network.Common
+{
+    public interface IBufferPool : IPool<byte[]>
+    {
+        int BufferSize { get; }
+    }
+}

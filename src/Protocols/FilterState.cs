@@ -1,0 +1,9 @@
+namespace EVRARO.Network.Protocols
+{
+    public enum FilterState : byte
+    {
+        None,
+        Partial,
+        Completed,
+    }
+}

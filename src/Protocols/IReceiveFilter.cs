@@ -10,7 +10,7 @@ namespace EVRARO.Network.Protocols
     /// <summary>
     /// 表示接收数据过滤器的状态。
     /// </summary>
-    public enum FilterState
+    public enum FilterState : byte
     {
         /// <summary>
         /// None is the enum's default value, so a filter starts in this state and both filters

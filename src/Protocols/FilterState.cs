@@ -1,9 +1,0 @@
-namespace EVRARO.Network.Protocols
-{
-    public enum FilterState : byte
-    {
-        None,
-        Partial,
-        Completed,
-    }
-}

@@ -170,9 +170,8 @@ namespace EVRARO.Network.Protocols
                 return false;
             }
 
-            // Decodes the whole segment, terminator bytes included, from a fresh copy of its
-            // bytes.
-            string command = TextEncoding.GetString(segment);
+            // Decodes the line without its terminator bytes, from a fresh copy of its bytes.
+            string command = TextEncoding.GetString(new BufferSegment(segment.Buffer, segment.Offset, Math.Max(segment.Count - filter.Mark.Length, 0)));
             // 不能接收任何一条空白或只包含空白字符的消息头。
             if (string.IsNullOrEmpty(command) || char.IsWhiteSpace(command[0]))
             {

@@ -226,6 +226,7 @@ namespace EVRARO.Network.Common
                             this.bytesCount += this.bufferSize;
                             startIndex += this.bufferSize;
                             this.queue.Enqueue(this.buffer);
+                            this.buffer = null;
                             this.offset = 0;
                             number -= this.bufferSize;
                         }
@@ -315,6 +316,7 @@ namespace EVRARO.Network.Common
                             this.bytesCount += this.bufferSize;
                             offset += this.bufferSize;
                             this.queue.Enqueue(this.buffer);
+                            this.buffer = null;
                             this.offset = 0;
                             number -= this.bufferSize;
                         }

@@ -172,9 +172,10 @@ namespace EVRARO.Network.Common
             if (buffer.Length - offset < count)
                 throw new ArgumentException("buffer's length, offset, count 三者关系不匹配！");
 
-            // Pinning stops the array from moving while HashOf reads through the pointer.
-            fixed (byte* p = &buffer[offset])
-                return HashOf(p, count, seed);
+            // Pinning stops the array from moving while HashOf reads through the pointer. The
+            // array itself is pinned, not buffer[offset], so an empty range at its end is hashed.
+            fixed (byte* p = buffer)
+                return HashOf(p + offset, count, seed);
         }
 
         /// <summary>

@@ -12,8 +12,8 @@ namespace EVRARO.Network.Protocols
     public static class INetBufferExtensions
     {
         /// <summary>
-        /// Scans from offset, comparing each byte with mark[matched]; a mismatch sets matched back
-        /// to 0 and moves on. On success, parsedLength counts bytes from offset through the last
+        /// Scans from offset, comparing each byte with mark[matched]; a mismatch retests that byte
+        /// against mark[0]. On success, parsedLength counts bytes from offset through the last
         /// mark byte: for mark CR LF over "AB\r\n" from offset 0, the matches at indexes 2 and 3
         /// return true with parsedLength 4. On failure, currMatched keeps the progress reached at
         /// the end of the buffer and parsedLength is every byte scanned. prevMatched must be below
@@ -26,7 +26,7 @@ namespace EVRARO.Network.Protocols
             {
                 if (buffer[i] != mark[matched])
                 {
-                    matched = 0;
+                    matched = buffer[i] == mark[0] ? 1 : 0;
                     continue;
                 }
                 matched++;

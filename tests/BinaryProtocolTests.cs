@@ -26,12 +26,7 @@ namespace EVRARO.Network.Tests
 
         private static (List<string> received, List<string> errors) Receive(BinaryProtocol protocol, byte[] data, int chunk)
         {
-            var received = new List<string>();
-            var errors = new List<string>();
-            protocol.MessageReceived += m => received.Add(m.ID + "/" + m.MessageType + "/" + m.Header + "/" + (m.Body == null ? "null" : string.Join(",", m.Body)));
-            protocol.Error += errors.Add;
-            new Wire().Feed(protocol, data, chunk);
-            return (received, errors);
+            return Wire.Collect(protocol, m => m.ID + "/" + m.MessageType + "/" + m.Header + "/" + (m.Body == null ? "null" : string.Join(",", m.Body)), data, chunk);
         }
 
         [Theory]

@@ -17,13 +17,7 @@ namespace EVRARO.Network.Tests
 
         private static (List<string> received, List<string> errors) Receive(string text, int chunk)
         {
-            var protocol = new CmdLineProtocol();
-            var received = new List<string>();
-            var errors = new List<string>();
-            protocol.MessageReceived += m => received.Add(m.Header + "|" + (m.Body ?? "null"));
-            protocol.Error += errors.Add;
-            new Wire().Feed(protocol, Encoding.ASCII.GetBytes(text), chunk);
-            return (received, errors);
+            return Wire.Collect(new CmdLineProtocol(), m => m.Header + "|" + (m.Body ?? "null"), Encoding.ASCII.GetBytes(text), chunk);
         }
 
         [Theory]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Sockets;
 using EVRARO.Network.Common;
 using EVRARO.Network.Protocols;
@@ -33,6 +34,19 @@ namespace EVRARO.Network.Tests
                 Receive(data, i, Math.Min(chunk, data.Length - i));
                 Buffer.Reset(protocol.Process(Buffer));
             }
+        }
+
+        /// <summary>
+        /// Feeds data to the protocol and collects each message, as format writes it, and each error.
+        /// </summary>
+        public static (List<string> received, List<string> errors) Collect<T>(Protocol<T> protocol, Func<T, string> format, byte[] data, int chunk) where T : Message
+        {
+            var received = new List<string>();
+            var errors = new List<string>();
+            protocol.MessageReceived += m => received.Add(format(m));
+            protocol.Error += errors.Add;
+            new Wire().Feed(protocol, data, chunk);
+            return (received, errors);
         }
     }
 }

@@ -59,6 +59,7 @@ namespace EVRARO.Network.Tests
             reader.Reset();
             Assert.Equal(4, reader.AvailableCount);
             Assert.Throws<InvalidOperationException>(() => reader.ReadInt64());
+            Assert.Throws<InvalidOperationException>(() => reader.ReadBytes(5));
             Assert.Equal(0x00010002, reader.ReadInt32());
         }
     }

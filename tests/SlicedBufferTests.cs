@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using EVRARO.Network.Common;
 using Xunit;
 
 namespace EVRARO.Network.Tests
@@ -35,10 +38,40 @@ namespace EVRARO.Network.Tests
             Assert.Equal("fg", Encoding.ASCII.GetString(taken));
             Assert.Equal("hij", Encoding.ASCII.GetString(buffer.ToArray()));
 
+            var target = new Target();
+            buffer.Take(target, 1);
+            Assert.Equal("h", Encoding.ASCII.GetString(target.Bytes.ToArray()));
+            Assert.Equal("ij", Encoding.ASCII.GetString(buffer.ToArray()));
+            Assert.Equal(2, wire.Args.Offset);
+
             buffer.Reset(0);
             Assert.Equal(0u, buffer.Count);
             Assert.Equal(0, wire.Args.Offset);
             Assert.Equal(16, wire.Args.Count);
+        }
+
+        /// <summary>
+        /// A target for Take(INetBuffer, int) that keeps the bytes written to it; a SlicedBuffer
+        /// target would refuse an array other than its own.
+        /// </summary>
+        private sealed class Target : INetBuffer
+        {
+            public readonly List<byte> Bytes = new List<byte>();
+            public int WriteFrom(byte[] array, int startIndex, int count) { Bytes.AddRange(array.Skip(startIndex).Take(count)); return count; }
+            public uint Capacity => throw new NotSupportedException();
+            public uint Count => throw new NotSupportedException();
+            public int CopyTo(int srcIndex, byte[] array, int dstIndex, int count) => throw new NotSupportedException();
+            public int WriteFrom(INetBuffer buffer, int offset, int count) => throw new NotSupportedException();
+            public int WriteFrom(BufferSegment segment) => throw new NotSupportedException();
+            public void Take(byte[] array, int startIndex, int count) => throw new NotSupportedException();
+            public void Take(INetBuffer buffer, int count) => throw new NotSupportedException();
+            public byte[] ToArray() => throw new NotSupportedException();
+            public void Reset(int rest) => throw new NotSupportedException();
+            public void Reset() => throw new NotSupportedException();
+            public byte this[int index] { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public void Dispose() { }
+            public IEnumerator<byte> GetEnumerator() => Bytes.GetEnumerator();
+            IEnumerator IEnumerable.GetEnumerator() => Bytes.GetEnumerator();
         }
     }
 }

@@ -163,8 +163,8 @@ namespace EVRARO.Network.Common
         /// <returns>读取的字节数组。</returns>
         public byte[] ReadBytes(int count)
         {
-            // Negative counts are refused with the same message as a shortfall.
-            if (count < 0)
+            // Negative counts and a shortfall are refused with the same message.
+            if (count < 0 || rest < count)
                 throw new InvalidOperationException(NoEnoughSpace);
             if (count == 0)
                 return new byte[0];

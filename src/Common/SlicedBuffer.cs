@@ -181,7 +181,7 @@ namespace EVRARO.Network.Common
             }
 
             buffer.WriteFrom(this.buffer, 0, count);
-            this.count -= count;
+            this.Reset((int)this.Count - count);
         }
 
         /// <summary>

@@ -174,7 +174,8 @@ namespace EVRARO.Network.Common
                 value = isPowerof2 ? value : RoundupPowerOf2(value);
                 var index = IntegerLog(value);
 
-                if (isPowerof2)
+                // 0号桶只放本池申请的256字节缓冲，更短的2的幂长度不是从这里申请的。
+                if (isPowerof2 && (index > 8 || value == 256))
                 {
                     if (index <= 8)
                     {

@@ -37,9 +37,8 @@ namespace EVRARO.Network.Protocols
         /// <returns>表示该实例的字符串，即 Header 的字符串形式。</returns>
         public override string ToString()
         {
-            // A null Header, the default when none is passed in, makes this call throw
-            // NullReferenceException.
-            return Header.ToString();
+            // A null Header, the default when none is passed in, gives an empty string.
+            return Header == null ? string.Empty : Header.ToString();
         }
     }
 }

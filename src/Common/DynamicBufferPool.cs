@@ -40,7 +40,7 @@ namespace EVRARO.Network.Common
         private static int IntegerLog(uint v)
         {
             // See http://graphics.stanford.edu/~seander/bithacks.html#IntegerLog
-            return MultiplyDeBruijnBitPosition2[(uint)(v * 0x077CB531U) >> 27];
+            return MultiplyDeBruijnBitPosition2[(v * 0x077CB531U) >> 27];
         }
 
         public DynamicBufferPool()
@@ -89,13 +89,13 @@ namespace EVRARO.Network.Common
                 var value = (uint)bufferSize;
                 value = IsPowerof2(value) ? value : RoundupPowerOf2(value);
                 var index = IntegerLog(value);
-                if (index <= 8)
+                if (index <= MinBase)
                 {
                     index = 0;
                 }
-                else if (index > 8 && index < 20)
+                else if (index > MinBase && index < MaxBase)
                 {
-                    index -= 8;
+                    index -= MinBase;
                 }
                 else
                 {
@@ -110,7 +110,6 @@ namespace EVRARO.Network.Common
                         return new byte[bufferSize];
                     }
 
-                    var has = false;
                     for (var i = list.Count - 1; i >= 0; i--)
                     {
                         // 如果缓冲被放回来，如果有足够大的则重用
@@ -122,10 +121,7 @@ namespace EVRARO.Network.Common
                         }
                     }
 
-                    if (!has)
-                    {
-                        return new byte[bufferSize];
-                    }
+                    return new byte[bufferSize];
                 }
 
                 if (list.Count == 0)
@@ -175,20 +171,20 @@ namespace EVRARO.Network.Common
                 var index = IntegerLog(value);
 
                 // 0号桶只放本池申请的256字节缓冲，更短的2的幂长度不是从这里申请的。
-                if (isPowerof2 && (index > 8 || value == 256))
+                if (isPowerof2 && (index > MinBase || value == 256))
                 {
-                    if (index <= 8)
+                    if (index <= MinBase)
                     {
                         this.buffers[0].Add(buffer);
                         return;
                     }
-                    if (index > 8 && index < 20)
+                    if (index > MinBase && index < MaxBase)
                     {
-                        this.buffers[index - 8].Add(buffer);
+                        this.buffers[index - MinBase].Add(buffer);
                         return;
                     }
 
-                    if (index >= 20)
+                    if (index >= MaxBase)
                     {
                         this.buffers[12].Add(buffer);
                         return;
@@ -196,7 +192,7 @@ namespace EVRARO.Network.Common
                 }
                 else
                 {
-                    if (index >= 20)
+                    if (index >= MaxBase)
                     {
                         this.buffers[12].Add(buffer);
                         return;

@@ -43,7 +43,7 @@ namespace EVRARO.Network.Protocols
         /// <summary>
         /// Message 前 4 个字节表示消息的长度（32 位的带符号整型）。
         /// </summary>
-        private const int MessageLength = 4;
+        private const int TotalLengthSize = 4;
         /// <summary>
         /// 消息 ID 所占用的字节长度。
         /// </summary>
@@ -55,7 +55,7 @@ namespace EVRARO.Network.Protocols
         /// <summary>
         /// 表示 Header 的字符串的长度所占用的字节数。
         /// </summary>
-        private const int HeaderLength = 1;
+        private const int HeaderLengthSize = 1;
 
         /// <summary>
         /// 长度过滤器。
@@ -95,7 +95,7 @@ namespace EVRARO.Network.Protocols
 
             // Only 4 bytes are cut here, just enough for TOTAL_LEN. The rest of the message is
             // sliced later, once its length is known.
-            lengthFilter = new LengthReceiveFilter(MessageLength);
+            lengthFilter = new LengthReceiveFilter(TotalLengthSize);
             // One reader is reset onto each segment in turn, so GetLength and ParseMessage must
             // never interleave.
             reader = new BufferReader();
@@ -120,7 +120,7 @@ namespace EVRARO.Network.Protocols
             int rest;
             while (true)
             {
-                // Step 1: Filte total length.
+                // Step 1: Filter total length.
                 BufferSegment segment = lengthFilter.Filter(buffer, offset, out rest);
 
                 // Fewer than 4 bytes remain after offset, and the filter has already set rest to
@@ -137,7 +137,7 @@ namespace EVRARO.Network.Protocols
                     {
                         // 这里处理会导致过滤器实例处于繁忙状态（即刚好处理完了一条消息的状态），必须在下一轮读
                         // 完毕之前闲置该过滤器！
-                        rest = MessageLength;
+                        rest = TotalLengthSize;
                         // Exactly 4 bytes remain after offset, because the filter's rest counts
                         // only what follows the length field.
                         break;
@@ -158,9 +158,9 @@ namespace EVRARO.Network.Protocols
                     // A negative length read from a corrupt prefix also ends up here. The fixed
                     // part is 14 bytes, so a message must carry at least one header byte. A
                     // 14-byte message, which GetBytes produces for an empty header, is rejected.
-                    if (length <= MessageLength + IDLength + MessageTypeLength + HeaderLength)
+                    if (length <= TotalLengthSize + IDLength + MessageTypeLength + HeaderLengthSize)
                     {
-                        OnError(string.Format("接收到的消息不是有效的消息。消息的长度至少为 {0} bytes 或消息格式不正确！", MessageLength + IDLength + MessageTypeLength));
+                        OnError(string.Format("接收到的消息不是有效的消息。消息的长度至少为 {0} bytes 或消息格式不正确！", TotalLengthSize + IDLength + MessageTypeLength));
                         break;
                     }
 
@@ -210,26 +210,26 @@ namespace EVRARO.Network.Protocols
 
             long id = message.ID;
 
-            byte[] bodyBytes;
+            byte[] headerBytes;
 
             byte headerLength;
 
             // 序列化消息头的长度。
-            bodyBytes = TextEncoding.GetBytes(message.Header);
+            headerBytes = TextEncoding.GetBytes(message.Header);
             // byte 类型能表示的正整数最大值为 255， 这里约束得转换后的字符串占用的字节数量应该最大为该值。
-            if (bodyBytes.Length > byte.MaxValue)
+            if (headerBytes.Length > byte.MaxValue)
                 throw new InvalidOperationException("不同编码格式的字符串转换后的字节数组长度不能大于" + byte.MaxValue + "！");
 
-            // bodyBytes holds the encoded header here. The check above keeps its length within one
-            // byte, so this cast never truncates.
-            headerLength = (byte)bodyBytes.Length;
+            // The check above keeps the encoded header's length within one byte, so this cast never
+            // truncates.
+            headerLength = (byte)headerBytes.Length;
 
             // With a null Body the bytes end right after the header, and a receiving ParseMessage
             // then sets RawBody to default.
             if (message.Body == null)
             {
                 // 获取数据的总长度。
-                messageLength = MessageLength + IDLength + MessageTypeLength + HeaderLength + bodyBytes.Length;
+                messageLength = TotalLengthSize + IDLength + MessageTypeLength + HeaderLengthSize + headerBytes.Length;
 
                 payload = new byte[messageLength]; // 4 + 8 + 1 + 1 + header.Length
 
@@ -243,21 +243,21 @@ namespace EVRARO.Network.Protocols
                 }
 
                 byte[] totalLengthBuffer = BitConverter.GetBytes(messageLength); // 4 bytes
-                byte[] idLengthBuffer = BitConverter.GetBytes(id); // 8 bytes
+                byte[] idBuffer = BitConverter.GetBytes(id); // 8 bytes
 
                 // 写入数据。
-                CopyExtensions.FastCopy(totalLengthBuffer, 0, payload, 0, MessageLength);
-                CopyExtensions.FastCopy(idLengthBuffer, 0, payload, MessageLength, IDLength);
+                CopyExtensions.FastCopy(totalLengthBuffer, 0, payload, 0, TotalLengthSize);
+                CopyExtensions.FastCopy(idBuffer, 0, payload, TotalLengthSize, IDLength);
                 // Reads the internal type field directly. It is a single byte, so byte order does
                 // not apply.
-                payload[MessageLength + IDLength] = message.type;
-                payload[MessageLength + IDLength + MessageTypeLength] = headerLength;
-                CopyExtensions.FastCopy(bodyBytes, 0, payload, MessageLength + IDLength + MessageTypeLength + HeaderLength, bodyBytes.Length);
+                payload[TotalLengthSize + IDLength] = message.type;
+                payload[TotalLengthSize + IDLength + MessageTypeLength] = headerLength;
+                CopyExtensions.FastCopy(headerBytes, 0, payload, TotalLengthSize + IDLength + MessageTypeLength + HeaderLengthSize, headerBytes.Length);
             }
             else
             {
                 // 获取数据的总长度。
-                messageLength = MessageLength + IDLength + MessageTypeLength + HeaderLength + bodyBytes.Length + message.Body.Length;
+                messageLength = TotalLengthSize + IDLength + MessageTypeLength + HeaderLengthSize + headerBytes.Length + message.Body.Length;
 
                 // Same layout as the bodiless branch, with the body appended after the header.
                 payload = new byte[messageLength]; // 4 + 8 + 1 + 1 + header.Length + body.Length
@@ -269,17 +269,17 @@ namespace EVRARO.Network.Protocols
                 }
 
                 byte[] totalLengthBuffer = BitConverter.GetBytes(messageLength); // 4 bytes
-                byte[] idLengthBuffer = BitConverter.GetBytes(id); // 8 bytes
+                byte[] idBuffer = BitConverter.GetBytes(id); // 8 bytes
 
                 // 写入数据。
-                CopyExtensions.FastCopy(totalLengthBuffer, 0, payload, 0, MessageLength);
-                CopyExtensions.FastCopy(idLengthBuffer, 0, payload, MessageLength, IDLength);
-                payload[MessageLength + IDLength] = message.type;
-                payload[MessageLength + IDLength + MessageTypeLength] = headerLength;
-                CopyExtensions.FastCopy(bodyBytes, 0, payload, MessageLength + IDLength + MessageTypeLength + HeaderLength, bodyBytes.Length);
+                CopyExtensions.FastCopy(totalLengthBuffer, 0, payload, 0, TotalLengthSize);
+                CopyExtensions.FastCopy(idBuffer, 0, payload, TotalLengthSize, IDLength);
+                payload[TotalLengthSize + IDLength] = message.type;
+                payload[TotalLengthSize + IDLength + MessageTypeLength] = headerLength;
+                CopyExtensions.FastCopy(headerBytes, 0, payload, TotalLengthSize + IDLength + MessageTypeLength + HeaderLengthSize, headerBytes.Length);
                 // The body starts at 14 plus the header length, the same position ParseMessage
                 // computes as innerBodyOffset.
-                CopyExtensions.FastCopy(message.Body, 0, payload, MessageLength + IDLength + MessageTypeLength + HeaderLength + bodyBytes.Length, message.Body.Length);
+                CopyExtensions.FastCopy(message.Body, 0, payload, TotalLengthSize + IDLength + MessageTypeLength + HeaderLengthSize + headerBytes.Length, message.Body.Length);
             }
             return payload;
         }
@@ -312,7 +312,7 @@ namespace EVRARO.Network.Protocols
             reader.Reset(ref segment);
             // The segment starts at TOTAL_LEN, which GetLength already read, so skipping 4 bytes
             // reaches the ID.
-            reader.Skip(MessageLength);
+            reader.Skip(TotalLengthSize);
 
             // The ID is 8 bytes, big-endian, and the type and header length follow as single bytes
             // at 12 and 13. Process has already ensured the segment is longer than 14 bytes, so
@@ -322,7 +322,7 @@ namespace EVRARO.Network.Protocols
             byte headerLength = reader.ReadByte();
 
             // 计算 InnerBody。
-            int innerBodyOffset = MessageLength + IDLength + MessageTypeLength + HeaderLength + (int)headerLength;
+            int innerBodyOffset = TotalLengthSize + IDLength + MessageTypeLength + HeaderLengthSize + headerLength;
 
             // 消息头的长度不能超出整条消息的范围。
             if (innerBodyOffset > segment.Count)
@@ -334,7 +334,7 @@ namespace EVRARO.Network.Protocols
             }
 
             // 这里会直接获取缓冲区的引用，而不是执行另外的内存拷贝，这样网络读取的速度应该会很快。
-            BufferSegment headerSegment = new BufferSegment(segment.Buffer, segment.Offset + MessageLength + IDLength + MessageTypeLength + HeaderLength, (int)headerLength);
+            BufferSegment headerSegment = new BufferSegment(segment.Buffer, segment.Offset + TotalLengthSize + IDLength + MessageTypeLength + HeaderLengthSize, headerLength);
             // 解析 Header。
             string header = resolver(headerSegment);
 

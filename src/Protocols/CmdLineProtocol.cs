@@ -71,7 +71,6 @@ namespace EVRARO.Network.Protocols
         public override int Process(INetBuffer buffer)
         {
             int offset = 0;
-            int length = (int)buffer.Count;
             int rest;
             while (true)
             {
@@ -85,7 +84,7 @@ namespace EVRARO.Network.Protocols
                     // 协议已经到了无法完成任何工作的地步了，应该去通知协议使用者这个信息。
                     if ((int)buffer.Count - offset > MessageMaxLength)
                     {
-                        OnError(string.Format("接收到一个长度为 {0} bytes 的消息，但允许的消息最大长度为 {1} bytes！", (int)buffer.Count, MessageMaxLength));
+                        OnError(string.Format("接收到一个长度为 {0} bytes 的消息，但允许的消息最大长度为 {1} bytes！", buffer.Count, MessageMaxLength));
                         break;
                     }
                     // 如果一条消息数据不完整，则及时跳出循环来告知网络系统从此处下一次应该接收的最少数据量是多少。

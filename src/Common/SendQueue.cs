@@ -123,27 +123,27 @@ namespace EVRARO.Network.Common
             lock (this.lockObj)
             {
                 count = Math.Min(this.bytesCount, count);
-                var t = count;
+                var remaining = count;
                 var off = startIndex;
                 foreach (var item in this.queue)
                 {
-                    if (t > this.bufferSize)
+                    if (remaining > this.bufferSize)
                     {
                         item.FastCopy(0, array, off, this.bufferSize);
                         off += this.bufferSize;
-                        t -= this.bufferSize;
+                        remaining -= this.bufferSize;
                     }
                     else
                     {
-                        item.FastCopy(0, array, off, t);
-                        t = 0;
+                        item.FastCopy(0, array, off, remaining);
+                        remaining = 0;
                         break;
                     }
                 }
 
-                if (t > 0 && this.offset > 0)
+                if (remaining > 0 && this.offset > 0)
                 {
-                    this.buffer.FastCopy(0, array, off, Math.Min(t, this.offset));
+                    this.buffer.FastCopy(0, array, off, Math.Min(remaining, this.offset));
                 }
             }
         }
@@ -210,13 +210,13 @@ namespace EVRARO.Network.Common
                 else
                 {
                     // 数据要跨越缓冲区边界了
-                    var index = this.bufferSize - this.offset;
-                    buffer.FastCopy(startIndex, this.buffer, this.offset, index);
-                    this.bytesCount += index;
-                    startIndex += index;
+                    var room = this.bufferSize - this.offset;
+                    buffer.FastCopy(startIndex, this.buffer, this.offset, room);
+                    this.bytesCount += room;
+                    startIndex += room;
                     this.queue.Enqueue(this.buffer);
                     this.offset = 0;
-                    var number = count - index;
+                    var number = count - room;
                     while (number > 0)
                     {
                         this.buffer = this.pool.Acquire();
@@ -300,13 +300,13 @@ namespace EVRARO.Network.Common
                 else
                 {
                     // 数据要跨越缓冲区边界了
-                    var index = this.bufferSize - this.offset;
-                    buffer.CopyTo(offset, this.buffer, this.offset, index);
-                    this.bytesCount += index;
-                    offset += index;
+                    var room = this.bufferSize - this.offset;
+                    buffer.CopyTo(offset, this.buffer, this.offset, room);
+                    this.bytesCount += room;
+                    offset += room;
                     this.queue.Enqueue(this.buffer);
                     this.offset = 0;
-                    var number = count - index;
+                    var number = count - room;
                     while (number > 0)
                     {
                         this.buffer = this.pool.Acquire();
